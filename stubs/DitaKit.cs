@@ -78,7 +78,7 @@ namespace TELTATRO.DitaKit {
 
 		// Adds the id as a resourceid to the saved topic's prolog.
 		public void AddTopicId(string id, IUrl topic) {
-			DitaXmlFile file = new DitaXmlFile("topic", "body");
+			DitaXmlFile file = new TopicDitaXmlFile();
 			file.Load(topic);
 			XmlNode prolog = file.Root.LookupChild("prolog") ?? file.Root.InsertAfter(file.XmlDocument.CreateElement("prolog"), file.Root.LookupChild("title"));
 			Add(prolog, "resourceid").SetAttribute("id", id);
