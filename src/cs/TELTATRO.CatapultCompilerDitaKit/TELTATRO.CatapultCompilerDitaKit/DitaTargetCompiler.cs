@@ -109,10 +109,10 @@ namespace TELTATRO.CatapultCompilerDitaKit {
 		}
 
 		protected void ConvertToc(XmlNode flroot, XmlNode ditaroot) {
-			foreach (XmlNode fltonn in flroot.ChildNodes) {
-				if (fltonn.Name == "TocEntry") {
+			foreach (XmlNode flchild in flroot.ChildNodes) {
+				if (flchild.Name == "TocEntry") {
 					// Get link, title
-					string link = fltonn.GetAttributeString("Link");
+					string link = flchild.GetAttributeString("Link");
 					string ditaName = "topicref";
 					if (link == null) {
 						ditaName = "topichead";
@@ -134,7 +134,7 @@ namespace TELTATRO.CatapultCompilerDitaKit {
 						}
 					}
 					ditaroot.AppendChild(ditachild);
-					string title = fltonn.GetAttributeString("Title");
+					string title = flchild.GetAttributeString("Title");
 					if (title == null && absUrl != null) {
 						FilePath fp = mFiles[absUrl];
 						IUrl src = mFiles[fp.SourceUrl];
@@ -144,7 +144,7 @@ namespace TELTATRO.CatapultCompilerDitaKit {
 						ditachild.SetAttribute("navtitle", title);
 					}
 					// conditions
-					string conds = fltonn.GetAttributeString("conditions");
+					string conds = flchild.GetAttributeString("conditions");
 					if (conds != null) {
 						string tag = null, qualifier = null;
 						foreach (string expr in new StringList(conds)) {
@@ -159,7 +159,7 @@ namespace TELTATRO.CatapultCompilerDitaKit {
 						}
 					}
 
-					ConvertToc(fltonn, ditachild);
+					ConvertToc(flchild, ditachild);
 				}
 			}
 		}
@@ -459,8 +459,8 @@ namespace TELTATRO.CatapultCompilerDitaKit {
 				string content = relTable.OuterXml;
 				string xmlns = string.Format("xmlns=\"{0}\"", relTable.NamespaceURI);
 				content = content.Replace(xmlns, "");
-				string mcNs = relTable.GetNamespaceOfPrefix("TorbeTra");
-				xmlns = string.Format("xmlns:TorbeTra=\"{0}\"", mcNs);
+				string torbeTraNs = relTable.GetNamespaceOfPrefix("TorbeTra");
+				xmlns = string.Format("xmlns:TorbeTra=\"{0}\"", torbeTraNs);
 				content = content.Replace(xmlns, "");
 				mGeneratedDitaMap.Root.LastChild.InsertAfter(content);
 			}
