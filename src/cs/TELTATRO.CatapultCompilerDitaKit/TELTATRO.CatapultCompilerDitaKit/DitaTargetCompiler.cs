@@ -469,7 +469,7 @@ namespace TELTATRO.CatapultCompilerDitaKit {
 		/// <summary>
 		/// converts the row in relationship table into DITA map entry.
 		/// </summary>
-		protected void ConvertRelationshipTable(System.Xml.XmlNode relTable) {
+		protected void ConvertRelationshipTable(XmlNode relTable) {
 
 			foreach (XmlNode node in relTable.LookupDecendants("topicref")) {
 				string lnk = node.GetAttributeString("href");
@@ -480,7 +480,7 @@ namespace TELTATRO.CatapultCompilerDitaKit {
 			}
 		}
 
-		protected void ConvertRelationshipTableNode(System.Xml.XmlNode relNode) {
+		protected void ConvertRelationshipTableNode(XmlNode relNode) {
 			string conditions = relNode.GetTorbeTraAttributeString("conditions");
 			string sTag = null, sParam = null;
 			if (conditions != null) {
